@@ -1,0 +1,31 @@
+namespace App2
+{
+    internal class TextTriple
+    {
+        private readonly string _key;
+        private readonly string _label;
+        private readonly string _path;
+
+        public string GetKey()
+        {
+            return _key;
+        }
+
+        public string GetLabel()
+        {
+            return _label;
+        }
+
+        public string GetPath()
+        {
+            return _path;
+        }
+
+        public TextTriple(string key, string label, string path)
+        {
+            _key = key;
+            _label = label;
+            _path = path;
+        }
+    }
+}
