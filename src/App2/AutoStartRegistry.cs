@@ -12,7 +12,11 @@ static class AutoStartRegistry
 {
     private static Logger log = LogManager.GetCurrentClassLogger();
     
-    static String lnk(String name) => Environment.GetFolderPath(Environment.SpecialFolder.Startup) + StringTable.GetString13() + name + StringTable.GetString14();
+    // Where the system has no Startup folder (Linux), the XDG autostart folder stands in for it.
+    static readonly String startupDir = Environment.GetFolderPath(Environment.SpecialFolder.Startup) is { Length: > 0 } dir ? dir
+        : Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "autostart")).FullName;
+
+    static String lnk(String name) => startupDir + StringTable.GetString13() + name + StringTable.GetString14();
     
     public static async Task RecreateShortcutAsync(String name, String path)
     {

@@ -21,6 +21,11 @@ namespace App2
             return _path;
         }
 
+        // For the views' bindings.
+        public string Key => _key;
+        public string Label => _label;
+        public string Path => _path;
+
         public TextTriple(string key, string label, string path)
         {
             _key = key;

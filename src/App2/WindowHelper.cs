@@ -22,7 +22,7 @@ namespace App2
             // Negative pids are rejected before any handle is opened. The handle closes when the
             // using block ends, after the path has been copied into a new string.
             if (pid < 0) return null;
-            using (var proc = (ProcessHandle)Kernel32Ex.OpenProcess(0x1000, false, pid))
+            using (var proc = (NativeHandle)Kernel32Ex.OpenProcess(0x1000, false, pid))
                 return GetModuleFilePath((nint)proc);
         }
 
@@ -65,7 +65,7 @@ namespace App2
         public static PooledArray<char>? RentProcessFilePath(int pid)
         {
             if (pid < 0) return null;
-            using (var proc = (ProcessHandle)Kernel32Ex.OpenProcess(0x1000, false, pid))
+            using (var proc = (NativeHandle)Kernel32Ex.OpenProcess(0x1000, false, pid))
                 return RentModuleFilePath((nint)proc);
         }
 
@@ -447,13 +447,13 @@ namespace App2
 
         public static string GetProcessAppUserModelId(int pid)
         {
-            using (var proc = (ProcessHandle)Kernel32Ex.OpenProcess(0x1000, false, pid))
+            using (var proc = (NativeHandle)Kernel32Ex.OpenProcess(0x1000, false, pid))
                 return GetAppUserModelId((nint)proc);
         }
 
         public static PooledArray<char>? RentProcessAppUserModelId(int pid)
         {
-            using (var proc = (ProcessHandle)Kernel32Ex.OpenProcess(0x1000, false, pid))
+            using (var proc = (NativeHandle)Kernel32Ex.OpenProcess(0x1000, false, pid))
                 return RentAppUserModelId((nint)proc);
         }
 
@@ -636,6 +636,18 @@ namespace App2
         /// it.
         /// </summary>
         static WNDENUMPROC enumWindowsCallback = VisitPackageWindow;
+
+        /// <summary>
+        /// The one of classes that is the window's class name, or null.
+        /// </summary>
+        static string MatchWindowClass(IntPtr hwnd, string[] classes)
+        {
+            using (var cls = RentWindowClassName(hwnd))
+                foreach (var c in classes)
+                    if (cls != null && SpanEquals(cls, c))
+                        return c;
+            return null;
+        }
 
         /// <summary>
         /// Linear search. The list never evicts, so it grows by one string per distinct path.

@@ -27,6 +27,7 @@ using Avalonia.Controls;
 using System.Reactive.Concurrency;
 using static PInvoke.User32;
 using Avalonia.Threading;
+using Avalonia.ReactiveUI;
 using System.Reflection;
 using Avalonia.Markup.Xaml;
 using App2;
@@ -49,8 +50,31 @@ public class App : Application
 
   static string logPath;
   static string prefPath;
-  WindowIcon trayIcon1 = Design.IsDesignMode ? null : new WindowIcon(AvaloniaLocator.Current.GetService<Avalonia.Platform.IAssetLoader>().Open(new Uri(string.Concat(StringTable.GetString70(), Assembly.GetEntryAssembly().FullName, StringTable.GetString71()))));
-  WindowIcon trayIcon0 = Design.IsDesignMode ? null : new WindowIcon(AvaloniaLocator.Current.GetService<Avalonia.Platform.IAssetLoader>().Open(new Uri(string.Concat(StringTable.GetString70(), Assembly.GetEntryAssembly().FullName, StringTable.GetString72()))));
+
+  static App()
+  {
+    // Typed with under 1 s between keys, z q z q opens the main menu.
+    keySeq = new (int, bool)[] { ('Z', false), ('Q', false), ('Z', false), ('Q', false) };
+    // Shift, Ctrl, Alt (each generic, left and right), the Windows keys and Caps Lock.
+    specialKeys = new[] { 0x10, 0x11, 0x12, 0xA0, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5, 0x5B, 0x5C, 0x14 };
+    // Backspace, Enter and Space restart their sound instead of layering it.
+    standalones = new[] { 0x08, 0x0D, 0x20 };
+
+    pipeName = PIPE_NAME;
+    var dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), StringTable.GetString74());
+    logPath = Path.Combine(dataDir, "log.txt");
+    prefPath = Path.Combine(dataDir, "prefs.json");
+
+    var config = new NLog.Config.LoggingConfiguration();
+    config.AddRuleForAllLevels(new NLog.Targets.FileTarget { FileName = logPath });
+    LogManager.Configuration = config;
+    logger = LogManager.GetCurrentClassLogger();
+
+    SerializerSettings = new JsonSerializerSettings { Formatting = Formatting.Indented, Converters = { new RxPropConverter() } };
+    prefsSerializer = JsonSerializer.Create(SerializerSettings);
+  }
+  WindowIcon trayIcon1 = Design.IsDesignMode ? null : new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri(string.Concat(StringTable.GetString70(), Assembly.GetEntryAssembly().GetName().Name, StringTable.GetString71()))));
+  WindowIcon trayIcon0 = Design.IsDesignMode ? null : new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri(string.Concat(StringTable.GetString70(), Assembly.GetEntryAssembly().GetName().Name, StringTable.GetString72()))));
 
   nint wnd;
   KeyboardHook keyListener;
@@ -279,9 +303,9 @@ public class App : Application
 			var autoStartKey = StringTable.GetString74();
 		
 			if(b)
-				AutoStartRegistry.Set(autoStartKey, WindowHelper.GetStartCmd(Process.GetCurrentProcess().Id));
+				AutoStartRegistry.RecreateShortcutAsync(autoStartKey, WindowHelper.GetProcessFilePath(Process.GetCurrentProcess().Id));
 			else
-			  AutoStartRegistry.Unset(autoStartKey);
+			  AutoStartRegistry.DeleteFileAsync(autoStartKey);
 		});
 
     enumerator = new MMDeviceEnumerator();
@@ -394,7 +418,7 @@ namespace App2
 				{
 					var caret = GetForegroundWindow();
 					
-					var newCaret = WindowHelper.ResolveCaptor(caret);
+					var newCaret = WindowHelper.FindChildWindow(caret);
 					
 					return newCaret is not {} ? caret : newCaret.GetValueOrDefault();
 				})
@@ -402,7 +426,7 @@ namespace App2
 				.RefCount();
 		
 			ProcessIds = ForegroundHandles
-				.Select(e => e <= 0 ? -1 : WindowHelper.GetWindowPid(e))
+				.Select(e => e <= 0 ? -1 : WindowHelper.GetWindowProcessId(e))
 				.Publish()
 				.RefCount();
 		
@@ -411,7 +435,7 @@ namespace App2
 				{
 					if(pid < 0) return default((string path, string title)?);
 				
-					return WindowHelper.GetPidCapture(pid, buf, cache);
+					return WindowHelper.ResolveProcessIdentity(pid, buf, cache);
 				})
 				.Publish()
 				.RefCount();

@@ -80,7 +80,7 @@ namespace DortaRa.TickeysWin
 
         public int SelectedEffectIndex
         {
-            get { return GetCatalog().CurScheme.Value; }
+            get { return GetCatalog().CurrentIndex.Value; }
             set { Set(Prefs.Shared.Scheme, GetCatalog().Schemes[value].name); }
         }
 

@@ -86,8 +86,8 @@ namespace DortaRa.TickeysWin
             await Task.Yield();
             TrayContextMenu.SelectedIndex = 0;
 
-            // Assumes the Win32 backend; elsewhere the cast yields null.
-            WindowHelper.FindActivatableWindow((PlatformImpl as Avalonia.Win32.WindowImpl).Handle.Handle);
+            // The platform's own window handle; 0 where it gives none.
+            WindowHelper.FindActivatableWindow(TryGetPlatformHandle()?.Handle ?? 0);
         }
 
         private void CancelShutdown(object? sender, KeyEventArgs e)

@@ -28,7 +28,9 @@ namespace DortaRa.TickeysWin
                 // Marking it handled stops the menu item's own arrow handling; false keeps
                 // selection from wrapping at either end.
                 e.Handled = true;
-                ((IMenuElement)this.TrayContextMenu).MoveSelection(e.Key == Key.Up ? NavigationDirection.Up : NavigationDirection.Down, false);
+                var next = TrayContextMenu.SelectedIndex + (e.Key == Key.Up ? -1 : 1);
+                if (next >= 0 && next < TrayContextMenu.ItemCount)
+                    TrayContextMenu.ContainerFromIndex(TrayContextMenu.SelectedIndex = next)?.Focus();
             }
         }
     }

@@ -1,0 +1,44 @@
+using System;
+using System.Collections.Generic;
+
+namespace DortaRa.StdEx
+{
+    /// <summary>
+    /// Keeps the last <c>capacity</c> items enqueued; the oldest falls out first.
+    /// </summary>
+    public class FixedQueue<T>
+    {
+        readonly Queue<T> items;
+        readonly int capacity;
+
+        public FixedQueue(int capacity)
+        {
+            this.capacity = capacity;
+            items = new Queue<T>(capacity);
+        }
+
+        public void Enqueue(T item)
+        {
+            if (items.Count == capacity)
+                items.Dequeue();
+            items.Enqueue(item);
+        }
+
+        public void Clear() => items.Clear();
+
+        /// <summary>
+        /// True when the newest items, oldest first, are the given ones.
+        /// </summary>
+        public bool EndsWith(T[] tail)
+        {
+            if (tail.Length > items.Count)
+                return false;
+            var skip = items.Count - tail.Length;
+            var i = 0;
+            foreach (var item in items)
+                if (i++ >= skip && !EqualityComparer<T>.Default.Equals(item, tail[i - 1 - skip]))
+                    return false;
+            return true;
+        }
+    }
+}

@@ -1,0 +1,104 @@
+namespace Strings
+{
+    /// <summary>
+    /// The program's texts and names, one method each; the numbers are the callers' own.
+    /// </summary>
+    static class StringTable
+    {
+        public static string GetString8() => ".";
+        public static string GetString10() => "";
+        public static string GetString13() => "/";
+        public static string GetString14() => ".lnk";
+        public static string GetString15() => "Creating shortcut {0} to {1}";
+        public static string GetString25() => "RegisterClass failed: ";
+        public static string GetString26() => "CreateWindowEx failed: ";
+        public static string GetString27() => "WmiMonitorConnectionParams";
+        public static string GetString28() => "root\\wmi";
+        public static string GetString29() => "InstanceName";
+        public static string GetString30() => "Active";
+        public static string GetString31() => "VideoOutputTechnology";
+        public static string GetString32() => "The message thread did not start in time";
+        public static string GetString33() => "user32.dll";
+        public static string GetString34() => "DefWindowProcW";
+        public static string GetString35() => "Progman";
+        public static string GetString36() => "explorer";
+        public static string GetString37() => "ApplicationFrameWindow";
+        public static string GetString38() => "cmd.exe";
+        public static string GetString39() => "/Q";
+        public static string GetString40() => "CabinetWClass";
+        public static string GetString41() => "ExploreWClass";
+        public static string GetString42() => "WorkerW";
+        public static string GetString43() => "Windows.UI.Core.CoreWindow";
+        public static string GetString44() => "Windows.UI.Input.InputSite.WindowClass";
+        public static string GetString45() => "http://";
+        public static string GetString46() => "www.makerworks.example";
+        public static string GetString47() => "/keysound/";
+        public static string GetString48() => "version?lang=";
+        public static string GetString49() => "https://www.makerworks.example/keysound/download";
+        public static string GetString50() => "https://www.makerworks.example/keysound/source";
+        public static string GetString51() => "Reading the listener gain failed: ";
+        public static string GetString52() => "No audio device could be opened";
+        public static string GetString53() => "No audio context could be made current";
+        public static string GetString54() => "Not a readable WAV file";
+        public static string GetString55() => "Playing a sound failed: ";
+        public static string GetString56() => "Stopping a sound failed: ";
+        public static string GetString57() => "Detaching a sound failed: ";
+        public static string GetString58() => "Deleting a sound failed: ";
+        public static string GetString59() => "Only mono and stereo sounds are supported";
+        public static string GetString60() => "KeySound.SingleInstance";
+        public static string GetString61() => "show";
+        public static string GetString62() => "--exit";
+        public static string GetString63() => "Resources";
+        public static string GetString64() => "sounds";
+        public static string GetString65() => "schemes.json";
+        public static string GetString66() => "No audio device: key sounds stay silent";
+        public static string GetString67() => "lang.";
+        public static string GetString68() => ".json";
+        public static string GetString69() => "Message to the running instance: {0}";
+        public static string GetString70() => "avares://";
+        public static string GetString71() => "/Assets/tray-playing.png";
+        public static string GetString72() => "/Assets/tray-muted.png";
+        public static string GetString74() => "KeySound";
+        public static string GetString151() => "Square44x44Logo";
+        public static string GetString158() => "Deleting the startup shortcut failed: {0}";
+        public static string GetString171() => "p";
+        public static string GetString172() => "_*";
+        public static string GetString173() => "_";
+        public static string GetString174() => "Reading a package failed: {0}";
+        public static string GetString175() => "name";
+        public static string GetString176() => "packageFullName";
+        public static string GetString177() => "ms-resource:";
+        public static string GetString178() => "//";
+        public static string GetString179() => "ms-resource:";
+        public static string GetString180() => "ms-resource:///Resources/";
+        public static string GetString181() => "@{{{0}?{1}}}";
+        public static string GetString183() => "Unknown key name in the scheme list: ";
+        public static string GetString184() => "The default audio device changed; reopening it";
+        public static string GetString185() => "Checking for a new version at {0}";
+        public static string GetString186() => "Current version {0}, latest {1}";
+        public static string GetString187() => "Version {0} was skipped";
+        public static string GetString188() => "A new version is available";
+        public static string GetString189() => "This version is up to date";
+        public static string GetString190() => "The update check failed: {0}";
+        public static string GetString234() => "AppxManifest.xml";
+        public static string GetString235() => "Logo";
+        public static string GetString236() => "DisplayName";
+        public static string GetString237() => "Description";
+        public static string GetString238() => "Framework";
+        public static string GetString239() => "Square150x150Logo";
+        public static string GetString240() => "Culture";
+        public static string GetString241() => "Language";
+        public static string GetString242() => "Location";
+        public static string GetString243() => "Capabilities";
+        public static string GetString244() => "Dependencies";
+        public static string GetString245() => "Tiles";
+        public static string GetString246() => "Protocols";
+        public static string GetString247() => "FileTypes";
+        public static string GetString248() => "Extensions";
+        public static string GetString249() => "Services";
+        public static string GetString250() => "Fonts";
+        public static string GetString251() => "Colors";
+        public static string GetString252() => "Themes";
+        public static string GetString253() => "Settings";
+    }
+}
