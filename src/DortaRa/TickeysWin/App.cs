@@ -53,8 +53,8 @@ public class App : Application
 
   static App()
   {
-    // Typed with under 1 s between keys, z q z q opens the main menu.
-    keySeq = new (int, bool)[] { ('Z', false), ('Q', false), ('Z', false), ('Q', false) };
+    // Typed with under 1 s between keys, z x z x opens the main menu.
+    keySeq = new (int, bool)[] { ('Z', false), ('X', false), ('Z', false), ('X', false) };
     // Shift, Ctrl, Alt (each generic, left and right), the Windows keys and Caps Lock.
     specialKeys = new[] { 0x10, 0x11, 0x12, 0xA0, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5, 0x5B, 0x5C, 0x14 };
     // Backspace, Enter and Space restart their sound instead of layering it.

@@ -99,8 +99,8 @@ namespace DortaRa.TickeysWin
         {
             void close()
             {
-                var windows = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Windows;
-                foreach (var window in windows?.OfType<MainWindow>() ?? Enumerable.Empty<MainWindow>())
+                var windows = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Windows.OfType<MainWindow>().ToArray();
+                foreach (var window in windows ?? Array.Empty<MainWindow>())
                     window.Close();
             }
 

@@ -63,6 +63,8 @@ namespace DortaRa.TickeysWin
             // Tunnel routing handles Up/Down before child controls see them.
             NavigationMenuItem.AddHandler(InputElement.KeyDownEvent, topLevelKeydown, RoutingStrategies.Tunnel);
             SearchMenuItem.AddHandler(InputElement.KeyDownEvent, topLevelKeydown, RoutingStrategies.Tunnel);
+            // Tunnel routing lets Escape close the window before the menu handles it.
+            AddHandler(InputElement.KeyDownEvent, CancelShutdown, RoutingStrategies.Tunnel);
         }
 
         private void OnCommandKeydown(object? s, KeyEventArgs e)
