@@ -79,7 +79,9 @@ namespace DortaRa.TickeysWin
 
         private void ClosePlz(object? sender, EventArgs e)
         {
-            this.Close();
+            // Closing deactivates an active window too; that one is hidden and closing already.
+            if (IsVisible)
+                this.Close();
         }
         
         private async void Open(object? sender, EventArgs e)
