@@ -111,10 +111,7 @@ namespace KeySound.Tests
         public static void Press(this TopLevel window, params Key[] keys)
         {
             foreach (var key in keys)
-            {
                 window.KeyPress(key, RawInputModifiers.None, PhysicalKey.None, null);
-                window.KeyRelease(key, RawInputModifiers.None, PhysicalKey.None, null);
-            }
         }
 
         public static void Click(this Window window, Control control)
@@ -171,6 +168,8 @@ namespace KeySound.Tests
             var bytes = new byte[f.Length];
             f.ReadExactly(bytes);
             var data = bytes.AsSpan().IndexOf("data"u8) + 8;
+            if (data < 8)
+                return Array.Empty<float>();
             return System.Runtime.InteropServices.MemoryMarshal.Cast<byte, float>(bytes.AsSpan(data, (bytes.Length - data) / 4 * 4)).ToArray();
         }
     }

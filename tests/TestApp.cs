@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -9,10 +11,12 @@ using Avalonia.Headless;
 using Avalonia.ReactiveUI;
 using DortaRa.TickeysWin;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(KeySound.Tests.TestApp))]
 [assembly: Avalonia.Headless.AvaloniaTestIsolation(Avalonia.Headless.AvaloniaTestIsolationLevel.PerAssembly)]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("KeySound.Tests.StartupTestsFirst", "KeySound.Tests")]
 
 namespace KeySound.Tests
 {
@@ -53,5 +57,15 @@ namespace KeySound.Tests
             typeof(ClassicDesktopStyleApplicationLifetime).GetMethod("BeforeInit", hidden).Invoke(lifetime, null);
             typeof(Application).GetField("_applicationLifetime", hidden).SetValue(app, lifetime);
         }
+    }
+
+    /// <summary>
+    /// The program's instance lock is one per login session, which the test process shares with
+    /// the programs it starts: those run first, before this process's own App takes the lock.
+    /// </summary>
+    public class StartupTestsFirst : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+            collections.OrderBy(c => c.DisplayName.EndsWith(nameof(StartupTests)) ? 0 : 1);
     }
 }
