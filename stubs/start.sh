@@ -4,7 +4,7 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 dotnet build "$here/../src/KeySound.csproj" -nologo -v q >/dev/null
-export PATH="$here/bin:$PATH" ALSOFT_CONF="${ALSOFT_CONF:-$here/alsoft.conf}" http_proxy=http://127.0.0.1:8765
+export PATH="$here/path:$PATH" ALSOFT_CONF="${ALSOFT_CONF:-$here/alsoft.conf}" http_proxy=http://127.0.0.1:8765
 python3 "$here/update-server/serve.py" 8765 &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT

@@ -22,7 +22,7 @@ namespace KeySound.Tests
     {
         public static string WavFile => Path.Combine(TestApp.Dir, "out.wav");
         public static string PrefsFile => Path.Combine(TestApp.Dir, "KeySound", "prefs.json");
-        public static string StubsBin => Path.Combine(FindUp("stubs"), "bin");
+        public static string StubsPath => Path.Combine(FindUp("stubs"), "path");
 
         public static App App => (App)Application.Current;
         public static IReadOnlyList<Window> Windows => ((IClassicDesktopStyleApplicationLifetime)App.ApplicationLifetime).Windows;

@@ -34,7 +34,7 @@ namespace KeySound.Tests
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Dir);
             Environment.SetEnvironmentVariable("TMPDIR", Dir);
-            Environment.SetEnvironmentVariable("PATH", Kit.StubsBin + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("PATH", Kit.StubsPath + ":" + Environment.GetEnvironmentVariable("PATH"));
             // What plays goes to a WAV file: mono 32-bit float, as Kit reads it.
             File.WriteAllText(Path.Combine(Dir, "alsoft.conf"), $"[general]\ndrivers = wave\nchannels = mono\nsample-type = float32\n[wave]\nfile = {Kit.WavFile}\n");
             setenv("ALSOFT_CONF", Path.Combine(Dir, "alsoft.conf"), 1);
