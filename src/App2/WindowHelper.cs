@@ -643,9 +643,12 @@ namespace App2
         static string MatchWindowClass(IntPtr hwnd, string[] classes)
         {
             using (var cls = RentWindowClassName(hwnd))
-                foreach (var c in classes)
-                    if (cls != null && SpanEquals(cls, c))
-                        return c;
+            {
+                if (cls != null)
+                    foreach (var c in classes)
+                        if (SpanEquals(cls, c))
+                            return c;
+            }
             return null;
         }
 

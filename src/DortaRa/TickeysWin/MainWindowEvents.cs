@@ -25,8 +25,8 @@ namespace DortaRa.TickeysWin
         {
             if (e.Key == Key.Up || e.Key == Key.Down)
             {
-                // Marking it handled stops the menu item's own arrow handling; false keeps
-                // selection from wrapping at either end.
+                // Marking it handled stops the menu item's own arrow handling; the selection
+                // stops at either end rather than wrapping.
                 e.Handled = true;
                 var next = TrayContextMenu.SelectedIndex + (e.Key == Key.Up ? -1 : 1);
                 if (next >= 0 && next < TrayContextMenu.ItemCount)
