@@ -7,7 +7,7 @@ namespace Strings
     {
         public static string GetString8() => ".";
         public static string GetString10() => "";
-        public static string GetString13() => "/";
+        public static string GetString13() => System.IO.Path.DirectorySeparatorChar.ToString();
         public static string GetString14() => ".lnk";
         public static string GetString15() => "Creating shortcut {0} to {1}";
         public static string GetString25() => "RegisterClass failed: ";

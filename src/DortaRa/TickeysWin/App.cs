@@ -73,6 +73,7 @@ public class App : Application
     SerializerSettings = new JsonSerializerSettings { Formatting = Formatting.Indented, Converters = { new RxPropConverter() } };
     prefsSerializer = JsonSerializer.Create(SerializerSettings);
   }
+
   WindowIcon trayIcon1 = Design.IsDesignMode ? null : new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri(string.Concat(StringTable.GetString70(), Assembly.GetEntryAssembly().GetName().Name, StringTable.GetString71()))));
   WindowIcon trayIcon0 = Design.IsDesignMode ? null : new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri(string.Concat(StringTable.GetString70(), Assembly.GetEntryAssembly().GetName().Name, StringTable.GetString72()))));
 
