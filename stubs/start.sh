@@ -12,5 +12,6 @@ app="$here/../src/bin/Debug/net10.0/KeySound"
 if [ -n "$DISPLAY" ]; then
   "$app" "$@"
 else
-  xvfb-run -n 99 -s "-screen 0 1280x800x24" "$app" "$@"
+  # -ac: other local programs (xdotool, import) may use the display too.
+  xvfb-run -n 99 -s "-screen 0 1280x800x24 -ac" "$app" "$@"
 fi
