@@ -105,7 +105,7 @@ namespace App2
                 var shift = (data.vkCode != VK_LSHIFT && down.Contains(VK_LSHIFT)) || (data.vkCode != VK_RSHIFT && down.Contains(VK_RSHIFT));
                 var state = new InputState
                 {
-                    IsRepeat = isUp ? false : !down.Add(data.vkCode),
+                    IsRepeat = !isUp && !down.Add(data.vkCode),
                     Source = new KeySource(data, shift),
                 };
                 if (isUp)

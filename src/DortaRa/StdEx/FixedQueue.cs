@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace DortaRa.StdEx
 {
@@ -29,16 +30,6 @@ namespace DortaRa.StdEx
         /// <summary>
         /// True when the newest items, oldest first, are the given ones.
         /// </summary>
-        public bool EndsWith(T[] tail)
-        {
-            if (tail.Length > items.Count)
-                return false;
-            var skip = items.Count - tail.Length;
-            var i = 0;
-            foreach (var item in items)
-                if (i++ >= skip && !EqualityComparer<T>.Default.Equals(item, tail[i - 1 - skip]))
-                    return false;
-            return true;
-        }
+        public bool EndsWith(T[] tail) => tail.Length <= items.Count && items.Skip(items.Count - tail.Length).SequenceEqual(tail);
     }
 }
