@@ -136,6 +136,14 @@ namespace KeySound.Tests
         }
 
         [Fact]
+        public void ACommandThatFillsItsErrorPipeBeforeEndingItsOutputStillReturns()
+        {
+            var run = Task.Run(() => WindowHelper.RunCommand("sh", "-c \"head -c 200000 /dev/zero >&2; echo done\""));
+            Assert.True(run.Wait(10000));
+            Assert.Equal(("done\n", 200000), (run.Result.StdOut, run.Result.StdError.Length));
+        }
+
+        [Fact]
         public void VersionsCompareNumberByNumber()
         {
             SmallStack<int> v(params int[] parts) => new SmallStack<int>(parts);

@@ -1,4 +1,6 @@
+using System.IO;
 using System.Threading.Tasks;
+using App2;
 using Avalonia.Headless.XUnit;
 using DortaRa.TickeysMac;
 using Xunit;
@@ -36,6 +38,21 @@ namespace KeySound.Tests
             // A second press with no release between is an auto-repeat.
             await Kit.Xdo("keydown", "a", "keydown", "a", "keyup", "a");
             await Kit.Xdo("key", "shift+b");
+            Assert.Single(await Kit.ClicksSince(mark, 1));
+        }
+
+        [AvaloniaFact]
+        public async Task ASoundStillPlaysAfterOpenALRefusedItMoreTimesThanThereAreSources()
+        {
+            await Kit.Reset();
+            using var sound = Sound.FromFile(Path.Combine(AppEnvironment.GetBaseDirectory(), "Resources", "sounds", "click", "key1.wav"));
+            // OpenAL refuses a negative pitch; Sound keeps four sources.
+            sound.Pitch = -1f;
+            for (var i = 0; i < 5; i++)
+                sound.Play();
+            sound.Pitch = 1f;
+            var mark = Kit.Mark();
+            sound.Play();
             Assert.Single(await Kit.ClicksSince(mark, 1));
         }
 

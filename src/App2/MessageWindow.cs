@@ -167,7 +167,7 @@ class MessageWindow : IDisposable
 		if (defWindowProcAddress == 0)
 		{
 			defWindowProcAddress = Kernel32.GetProcAddress(
-				new Kernel32.SafeLibraryHandle(Kernel32.GetModuleHandle(StringTable.GetString33()), true),
+				new Kernel32.SafeLibraryHandle(Kernel32.GetModuleHandle(StringTable.GetString33()), false),
 				StringTable.GetString34());
 			if (defWindowProcAddress == 0)
 			{

@@ -219,6 +219,7 @@ namespace App2
                     yield break;
 
                 IntPtr packageInfo = IntPtr.Zero;
+                IManifestFactory factory = null;
                 try
                 {
                     var bufSize = 0;
@@ -230,7 +231,7 @@ namespace App2
                     if (bufSize <= 0)
                         yield break;
 
-                    var factory = (IManifestFactory)new ManifestFactory();
+                    factory = (IManifestFactory)new ManifestFactory();
                     packageInfo = Marshal.AllocHGlobal(bufSize);
                     GetPackageInfo(hPackageInfoReference, flags, ref bufSize, packageInfo, out count);
 
@@ -309,11 +310,11 @@ namespace App2
                         // The consumer runs here while packageInfo and the handle are still open.
                         yield return si;
                     }
-
-                    Marshal.ReleaseComObject(factory);
                 }
                 finally
                 {
+                    if (factory != null)
+                        Marshal.ReleaseComObject(factory);
                     if (packageInfo != IntPtr.Zero)
                         Marshal.FreeHGlobal(packageInfo);
 
@@ -366,6 +367,9 @@ namespace App2
 
             private static bool GetStoreBool(IPropertyStore store, string name)
             {
+                if (store == null)
+                    return false;
+
                 bool value;
                 // Returns the out flag. The HRESULT is discarded.
                 store.GetBoolValue(name, out value);

@@ -220,10 +220,10 @@ namespace App2
                     pooled.Dispose();
                     return null;
                 }
-                // A read that fills the whole requested size may be truncated. The buffer is then
-                // returned and a larger one rented: 256 chars first, then 384, then 512, and so
-                // on.
-                if (read != size)
+                // A read that fills the buffer but for its terminator may be truncated. The buffer
+                // is then returned to the pool and a larger one rented: 256 chars first, then
+                // 384, then 512, and so on.
+                if (read < pooled.Array.Length - 1)
                 {
                     pooled.Length = read;
                     return pooled;
@@ -255,9 +255,9 @@ namespace App2
                     pooled.Dispose();
                     return null;
                 }
-                // Same growth as RentWindowClassName: a read equal to size counts as possibly
-                // truncated and is retried 128 chars larger.
-                if (read != size)
+                // Same growth as RentWindowClassName: a read that fills the buffer but for its
+                // terminator counts as possibly truncated and is retried 128 chars larger.
+                if (read < pooled.Array.Length - 1)
                 {
                     pooled.Length = read;
                     return pooled;
@@ -396,8 +396,10 @@ namespace App2
         public static CmdOutput RunCommand(string name, string arguments = "", string input = null, ReadOnlySpan<(string, string)> environment = default, string workDir = null)
         {
             var proc = StartCommand(name, arguments, input, environment, workDir);
-            // Blocks until the child closes stdout and then stderr, then waits for it to exit.
-            var output = new CmdOutput() { Proc = proc, StdOut = proc.StandardOutput.ReadToEnd(), StdError = proc.StandardError.ReadToEnd() };
+            // Reads stderr alongside stdout, so that neither pipe fills and blocks the child,
+            // then waits for it to exit.
+            var stdError = proc.StandardError.ReadToEndAsync();
+            var output = new CmdOutput() { Proc = proc, StdOut = proc.StandardOutput.ReadToEnd(), StdError = stdError.Result };
             proc.WaitForExit();
             return output;
         }
@@ -592,11 +594,11 @@ namespace App2
                         var size = Marshal.SizeOf(IS_ELEVATED);
                         var ptr = Marshal.AllocHGlobal(size);
 
-                        if (AdvApi32.GetTokenInformation(hToken, AdvApi32.TOKEN_INFORMATION_CLASS.TokenUIAccess, ptr, size, out var retSize))
+                        if (AdvApi32.GetTokenInformation(hToken, AdvApi32.TOKEN_INFORMATION_CLASS.TokenElevation, ptr, size, out var retSize))
                         {
                             IS_ELEVATED = Marshal.ReadInt32(ptr);
-                            Marshal.FreeHGlobal(ptr);
                         }
+                        Marshal.FreeHGlobal(ptr);
                     }
                 }
                 return IS_ELEVATED != 0;

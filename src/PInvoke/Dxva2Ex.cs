@@ -15,7 +15,7 @@ namespace PInvoke
         [return: MarshalAsAttribute(UnmanagedType.Bool)]
         public static extern bool DestroyPhysicalMonitors(
             [In] uint dwPhysicalMonitorArraySize,
-            [In, Out] ref PHYSICAL_MONITOR[] pPhysicalMonitorArray);
+            [In] PHYSICAL_MONITOR[] pPhysicalMonitorArray);
 
         /// <summary>
         /// Call this first to learn how many entries the array passed to

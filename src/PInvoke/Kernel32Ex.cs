@@ -105,15 +105,15 @@ namespace PInvoke
         /// characters.
         /// </summary>
         [DllImport("kernel32.dll", SetLastError = false)]
-        public static extern unsafe long GetPackageId(IntPtr hProcess, ref uint bufferLength, byte* buffer);
+        public static extern unsafe int GetPackageId(IntPtr hProcess, ref uint bufferLength, byte* buffer);
 
         [DllImport("kernel32.dll", SetLastError = false)]
-        public static extern unsafe long GetPackageFamilyName(IntPtr hProcess, ref uint packageFamilyNameLength, char* packageFamilyName);
+        public static extern unsafe int GetPackageFamilyName(IntPtr hProcess, ref uint packageFamilyNameLength, char* packageFamilyName);
 
         /// <summary>
         /// packageId takes the bytes filled in by GetPackageId.
         /// </summary>
         [DllImport("kernel32.dll", SetLastError = false)]
-        public static extern unsafe long GetPackagePath(byte* packageId, uint reserved, ref uint pathLength, char* path);
+        public static extern unsafe int GetPackagePath(byte* packageId, uint reserved, ref uint pathLength, char* path);
     }
 }

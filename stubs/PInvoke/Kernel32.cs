@@ -55,7 +55,7 @@ namespace PInvoke
 
         public enum TOKEN_INFORMATION_CLASS
         {
-            TokenUIAccess = 26,
+            TokenElevation = 20,
         }
 
         [DllImport(Dll, SetLastError = true)]

@@ -167,6 +167,7 @@ namespace DortaRa.TickeysMac
 			if (err != ALError.NoError)
 			{
 				Console.Error.WriteLine(Strings.StringTable.GetString55() + err.ToString());
+				currentSources.Enqueue(_iCurSource);
 				return;
 			}
 
@@ -179,6 +180,7 @@ namespace DortaRa.TickeysMac
             if (err != ALError.NoError)
 			{
 				Console.Error.WriteLine(Strings.StringTable.GetString55() + err.ToString());
+				currentSources.Enqueue(_iCurSource);
 				return;
 			}
             
@@ -192,6 +194,7 @@ namespace DortaRa.TickeysMac
             if (err != ALError.NoError)
 			{
 				Console.Error.WriteLine(Strings.StringTable.GetString55() + err.ToString());
+				currentSources.Enqueue(_iCurSource);
 				return;
 			}
 
@@ -204,6 +207,7 @@ namespace DortaRa.TickeysMac
             if (err != ALError.NoError)
             {
 				Console.Error.WriteLine(Strings.StringTable.GetString55() + err.ToString());
+				currentSources.Enqueue(_iCurSource);
 				return;
 			}
 
@@ -216,6 +220,7 @@ namespace DortaRa.TickeysMac
             if (err != ALError.NoError)
 			{
 				Console.Error.WriteLine(Strings.StringTable.GetString55() + err.ToString());
+				currentSources.Enqueue(_iCurSource);
 				return;
 			}
 
@@ -227,6 +232,7 @@ namespace DortaRa.TickeysMac
             else
 			{
 				Console.Error.WriteLine(Strings.StringTable.GetString55() + err.ToString());
+				currentSources.Enqueue(_iCurSource);
 				return;
 			}
         }

@@ -387,7 +387,7 @@ public class App : Application
       if(msg == StringTable.GetString62())
         Environment.Exit(2);
 
-      break;
+      continue;
     }
   }
  }

@@ -159,9 +159,9 @@ namespace DortaRa.TickeysWin
 
         private void Set<T>(RxProp<T> obs, T val, [System.Runtime.CompilerServices.CallerMemberName]string propName = null)
         {
-            if (EqualityComparer<T>.Default.Equals(obs.Value, val))
-                return;
-            obs.Value = val;
+            // A value already stored may have come from elsewhere, so the view still hears of it.
+            if (!EqualityComparer<T>.Default.Equals(obs.Value, val))
+                obs.Value = val;
             this.RaisePropertyChanged(propName);
         }
 
