@@ -37,8 +37,6 @@ namespace App2
             ThreeAlias = 3,
         }
 
-        #region 1
-        #region 1
         /// <summary>
         /// If the point lies on no monitor, MONITOR_DEFAULTTONEAREST still picks the closest one,
         /// so a rectangle always comes back.
@@ -52,9 +50,7 @@ namespace App2
 
             return i_info.rcMonitor;
         }
-        #endregion
 
-        #region 2
         /// <summary>
         /// Walks every adapter and then every monitor under it, and returns the first monitor that
         /// is on the desktop, is not a mirroring driver, and whose name starts with deviceName.
@@ -91,9 +87,7 @@ namespace App2
             device = default;
             return false;
         }
-        #endregion
 
-        #region 3
         public static bool IsPrimaryMonitor(IntPtr h_monitor,
             out (bool bPrimary, string sFriendlyName, DeviceKind eConnection) info)
         {
@@ -113,9 +107,7 @@ namespace App2
                 FindActiveDisplayDevice(new string(i_info.DeviceName), out DISPLAY_DEVICE i_adapter) &&
                 FindMonitorByDevice(i_adapter, out info);
         }
-        #endregion
 
-        #region 4
         /// <returns>Success</returns>
         public static unsafe bool FindMonitorByDevice(DISPLAY_DEVICE adapter, out(bool bPrimary, string sFriendlyName,
             DeviceKind eConnection) info)
@@ -149,18 +141,13 @@ namespace App2
                 return false;
             }
         }
-        #endregion
-        #endregion
 
-        #region 2
         /// <summary>
         /// Flag values passed through to GetMouseMovePointsEx.
         /// </summary>
         private const uint GMMP_USE_DISPLAY_POINTS = 1,
             GMMP_USE_HIGH_RESOLUTION_POINTS = 2;
-        #endregion
 
-        #region 5
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static RECT GetVirtualScreenBounds()
         {
@@ -178,9 +165,7 @@ namespace App2
                 bottom = t + h,
             };
         }
-        #endregion
 
-        #region 6
         /// <summary>
         /// Returns the count from GetMouseMovePointsEx. A negative count skips the loop and is
         /// returned unchanged. Flag values other than the two below leave points as returned.
@@ -223,6 +208,5 @@ namespace App2
 
             return actualHistoryPointCount;
         }
-        #endregion
     }
 }
