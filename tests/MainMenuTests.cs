@@ -44,7 +44,7 @@ namespace KeySound.Tests
             var menu = await Kit.OpenMainMenu();
             menu.Press(Key.Enter);
             Assert.False(Prefs.Shared.Enabled.Value);
-            Assert.False(menu.PinnedCheckBox.IsChecked);
+            Assert.False(menu.PowerCheckBox.IsChecked);
 
             // Up wraps round to Quit, Up again to the settings; Right opens them; the third one.
             menu.Press(Key.Up, Key.Up, Key.Right, Key.Down, Key.Down, Key.Space);
@@ -74,7 +74,7 @@ namespace KeySound.Tests
             Assert.InRange(click.Peak, 0.1f, 0.35f);
 
             mark = Kit.Mark();
-            menu.Click(menu.PitchSwitch);
+            menu.Click(menu.AutoPitchSwitch);
             Assert.True(Prefs.Shared.EnableAutoPitch.Value);
             Assert.Single(await Kit.ClicksSince(mark, 1));
         }

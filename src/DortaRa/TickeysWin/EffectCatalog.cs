@@ -68,7 +68,7 @@ namespace DortaRa.TickeysWin
         /// Plays one sound of the current scheme at the current settings, so that a change is
         /// heard; autoPitch says whether auto pitch applies.
         /// </summary>
-        public void A(bool autoPitch)
+        public void PlayPreview(bool autoPitch)
         {
             if (sounds.Length > 0)
                 Play(sounds[0], autoPitch, true);

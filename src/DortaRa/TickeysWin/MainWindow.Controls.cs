@@ -8,16 +8,16 @@ namespace DortaRa.TickeysWin
         /// Assigned in InitializeComponent; null before it runs or when the named control is
         /// missing.
         /// </summary>
-        internal ContextMenu TrayContextMenu;
-        internal MenuItem SettingsMenuItem;
-        internal ToggleSwitch PitchSwitch;
-        internal MenuItem AboutMenuItem;
-        internal MenuItem SchemeMenuItem;
-        internal MenuItem SearchMenuItem;
+        internal ContextMenu MainContextMenu;
+        internal MenuItem PowerMenuItem;
+        internal ToggleSwitch AutoPitchSwitch;
+        internal MenuItem AutoPitchMenuItem;
+        internal MenuItem SchemesMenuItem;
+        internal MenuItem VolumeMenuItem;
         internal Slider VolumeSlider;
-        internal MenuItem NavigationMenuItem;
-        internal MenuItem CheckBoxMenuItem;
-        internal TextBlock StatusText;
-        internal CheckBox PinnedCheckBox;
+        internal MenuItem SoundPacksMenuItem;
+        internal MenuItem SettingsMenuItem;
+        internal TextBlock OpenSourceText;
+        internal CheckBox PowerCheckBox;
     }
 }

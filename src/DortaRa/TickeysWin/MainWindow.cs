@@ -24,24 +24,23 @@ namespace DortaRa.TickeysWin
     public partial class MainWindow : ReactiveWindow<MainMenuViewModel>
     {
         /// <summary>
-        /// Field names differ from the XAML names; each field gets the control with the quoted
-        /// name, or null if none is found.
+        /// Each field gets the control with the quoted name, or null if none is found.
         /// </summary>
         public void InitializeComponent(bool loadXaml = true, bool attachDevToolsIfDebug = true)
         {
             if (loadXaml)
                 AvaloniaXamlLoader.Load(this);
-            this.TrayContextMenu = this.FindControl<ContextMenu>("CONTEXTMENU_MAIN");
-            this.SettingsMenuItem = this.FindControl<MenuItem>("FOREVER");
-            this.PitchSwitch = this.FindControl<ToggleSwitch>("PITCH_MODE_TOGGLE");
-            this.AboutMenuItem = this.FindControl<MenuItem>("AUTO_PITCH");
-            this.SchemeMenuItem = this.FindControl<MenuItem>("SCHEMES");
-            this.SearchMenuItem = this.FindControl<MenuItem>("VOLUME");
+            this.MainContextMenu = this.FindControl<ContextMenu>("CONTEXTMENU_MAIN");
+            this.PowerMenuItem = this.FindControl<MenuItem>("FOREVER");
+            this.AutoPitchSwitch = this.FindControl<ToggleSwitch>("PITCH_MODE_TOGGLE");
+            this.AutoPitchMenuItem = this.FindControl<MenuItem>("AUTO_PITCH");
+            this.SchemesMenuItem = this.FindControl<MenuItem>("SCHEMES");
+            this.VolumeMenuItem = this.FindControl<MenuItem>("VOLUME");
             this.VolumeSlider = this.FindControl<Slider>("VOLUME_SLIDER");
-            this.NavigationMenuItem = this.FindControl<MenuItem>("SOUND_PACKS");
-            this.CheckBoxMenuItem = this.FindControl<MenuItem>("SETTINGS");
-            this.StatusText = this.FindControl<TextBlock>("OPEN_SOURCE");
-            this.PinnedCheckBox = this.FindControl<CheckBox>("POWER");
+            this.SoundPacksMenuItem = this.FindControl<MenuItem>("SOUND_PACKS");
+            this.SettingsMenuItem = this.FindControl<MenuItem>("SETTINGS");
+            this.OpenSourceText = this.FindControl<TextBlock>("OPEN_SOURCE");
+            this.PowerCheckBox = this.FindControl<CheckBox>("POWER");
         }
 
         public MainWindow()
@@ -49,22 +48,22 @@ namespace DortaRa.TickeysWin
             // Must run first, since the control fields stay null until it assigns them.
             this.InitializeComponent(true, true);
 
-            /// events
+            // events
             VolumeSlider.AddHandler(InputElement.PointerReleasedEvent, Slider_PointerReleased, RoutingStrategies.Direct | RoutingStrategies.Bubble, true);
-            SearchMenuItem.GotFocus += Volume_GotFocus;
+            VolumeMenuItem.GotFocus += Volume_GotFocus;
             // handledEventsToo lets Left/Right arrive even after the slider handles them; the
             // throttle passes only the last key after 350 ms of quiet, on the UI thread.
-            SearchMenuItem.GetObservable(InputElement.KeyDownEvent, RoutingStrategies.Direct | RoutingStrategies.Bubble, true)
+            VolumeMenuItem.GetObservable(InputElement.KeyDownEvent, RoutingStrategies.Direct | RoutingStrategies.Bubble, true)
                 .Where(e => e.Key == Key.Left || e.Key == Key.Right)
                 .Throttle(TimeSpan.FromMilliseconds(350), AvaloniaScheduler.Instance)
-                .Subscribe(e => OnCancelKeydown(e));
+                .Subscribe(e => OnVolumeKeydown(e));
 
             EventHandler<KeyEventArgs> topLevelKeydown = OnNavigationKeydown;
             // Tunnel routing handles Up/Down before child controls see them.
-            NavigationMenuItem.AddHandler(InputElement.KeyDownEvent, topLevelKeydown, RoutingStrategies.Tunnel);
-            SearchMenuItem.AddHandler(InputElement.KeyDownEvent, topLevelKeydown, RoutingStrategies.Tunnel);
+            SoundPacksMenuItem.AddHandler(InputElement.KeyDownEvent, topLevelKeydown, RoutingStrategies.Tunnel);
+            VolumeMenuItem.AddHandler(InputElement.KeyDownEvent, topLevelKeydown, RoutingStrategies.Tunnel);
             // Tunnel routing lets Escape close the window before the menu handles it.
-            AddHandler(InputElement.KeyDownEvent, CancelShutdown, RoutingStrategies.Tunnel);
+            AddHandler(InputElement.KeyDownEvent, CloseOnEscape, RoutingStrategies.Tunnel);
         }
 
         private void OnCommandKeydown(object? s, KeyEventArgs e)
@@ -77,24 +76,24 @@ namespace DortaRa.TickeysWin
             (App.Current!.ApplicationLifetime as IControlledApplicationLifetime).Shutdown();
         }
 
-        private void ClosePlz(object? sender, EventArgs e)
+        private void CloseOnDeactivated(object? sender, EventArgs e)
         {
             // Closing deactivates an active window too; that one is hidden and closing already.
             if (IsVisible)
                 this.Close();
         }
         
-        private async void Open(object? sender, EventArgs e)
+        private async void OnOpened(object? sender, EventArgs e)
         {
             // The rest runs on a later dispatcher turn, after the current event finishes.
             await Task.Yield();
-            TrayContextMenu.SelectedIndex = 0;
+            MainContextMenu.SelectedIndex = 0;
 
             // The platform's own window handle; 0 where it gives none.
             WindowHelper.FindActivatableWindow(TryGetPlatformHandle()?.Handle ?? 0);
         }
 
-        private void CancelShutdown(object? sender, KeyEventArgs e)
+        private void CloseOnEscape(object? sender, KeyEventArgs e)
         {
             if (e.Key == Key.Escape)
                 this.Close();
@@ -105,38 +104,38 @@ namespace DortaRa.TickeysWin
             if (e.Key is Key.Enter or Key.Space)
             {
                 // Execute returns a cold observable, so the command runs only once subscribed.
-                if (SchemeMenuItem.SelectedItem is SchemeViewModel scheme)
+                if (SchemesMenuItem.SelectedItem is SchemeViewModel scheme)
                     scheme.Select.Execute(scheme).Subscribe();
             }
         }
 
-        private void OnOtherKeydown(object? s, KeyEventArgs e)
+        private void OnSettingsKeydown(object? s, KeyEventArgs e)
         {
             if (e.Key is Key.Enter or Key.Space)
             {
-                if (CheckBoxMenuItem.SelectedItem is CheckBox checkbox && checkbox.IsEnabled)
+                if (SettingsMenuItem.SelectedItem is CheckBox checkbox && checkbox.IsEnabled)
                 {
                     // IsChecked is bool?, so a null state stays null.
                     checkbox.IsChecked = !checkbox.IsChecked;
 
-                    if (checkbox == PinnedCheckBox)
+                    if (checkbox == PowerCheckBox)
                         AutoPitch_Tapped(null, null);
                     return;
                 }
 
-                if (CheckBoxMenuItem.SelectedItem == StatusText)
+                if (SettingsMenuItem.SelectedItem == OpenSourceText)
                 {
                     Open_Source(null, null);
                 }
             }
         }
 
-        private void AutoPitch_Tapped(object? sender, global::Avalonia.Input.TappedEventArgs? e)
+        private void AutoPitch_Tapped(object? sender, TappedEventArgs? e)
         {
-            this.ViewModel.GetCatalog().A(this.ViewModel.AutoPitch);
+            this.ViewModel.GetCatalog().PlayPreview(this.ViewModel.AutoPitch);
         }
 
-        private void Open_Source(object? sender, global::Avalonia.Input.TappedEventArgs? e)
+        private void Open_Source(object? sender, TappedEventArgs? e)
         {
             // UseShellExecute opens AppInfo.Footer through its shell association; .NET defaults it
             // to false.

@@ -7,18 +7,18 @@ namespace DortaRa.TickeysWin
 {
     partial class MainWindow
     {
-        private void Slider_PointerReleased(object? sender, global::Avalonia.Input.PointerReleasedEventArgs e)
+        private void Slider_PointerReleased(object? sender, PointerReleasedEventArgs e)
         {
-            this.ViewModel?.GetCatalog()?.A(false);
+            this.ViewModel?.GetCatalog()?.PlayPreview(false);
         }
-        private void Volume_GotFocus(object? sender, global::Avalonia.Input.GotFocusEventArgs e)
+        private void Volume_GotFocus(object? sender, GotFocusEventArgs e)
         {
             // Forwards focus so arrow keys reach the slider.
             VolumeSlider.Focus();
         }
-        private void OnCancelKeydown(KeyEventArgs e)
+        private void OnVolumeKeydown(KeyEventArgs e)
         {
-            this.ViewModel?.GetCatalog()?.A(false);
+            this.ViewModel?.GetCatalog()?.PlayPreview(false);
         }
 
         private void OnNavigationKeydown(object? sender, KeyEventArgs e)
@@ -28,9 +28,9 @@ namespace DortaRa.TickeysWin
                 // Marking it handled stops the menu item's own arrow handling; the selection
                 // stops at either end rather than wrapping.
                 e.Handled = true;
-                var next = TrayContextMenu.SelectedIndex + (e.Key == Key.Up ? -1 : 1);
-                if (next >= 0 && next < TrayContextMenu.ItemCount)
-                    TrayContextMenu.ContainerFromIndex(TrayContextMenu.SelectedIndex = next)?.Focus();
+                var next = MainContextMenu.SelectedIndex + (e.Key == Key.Up ? -1 : 1);
+                if (next >= 0 && next < MainContextMenu.ItemCount)
+                    MainContextMenu.ContainerFromIndex(MainContextMenu.SelectedIndex = next)?.Focus();
             }
         }
     }
