@@ -7,12 +7,12 @@ namespace App2
 		public const string PlatformName = "Tickeys_Win";
 		public const string CompanyDomain = "Makerworks.example";
 		public const string WebsiteUrl = "https://www.makerworks.example";
-		public static string ComposeMessage(string p)
+		public static string GetVersionUrl(string language)
 		{
-			return $"{Strings.StringTable.GetString45()}{Strings.StringTable.GetString46()}{Strings.StringTable.GetString47()}{Strings.StringTable.GetString48()}{p}";
+			return $"{Strings.StringTable.GetString45()}{Strings.StringTable.GetString46()}{Strings.StringTable.GetString47()}{Strings.StringTable.GetString48()}{language}";
 		}
 
-		public static string Label = Strings.StringTable.GetString49();
-		public static string Footer = Strings.StringTable.GetString50();
+		public static string DownloadUrl = Strings.StringTable.GetString49();
+		public static string SourceUrl = Strings.StringTable.GetString50();
 	}
 }

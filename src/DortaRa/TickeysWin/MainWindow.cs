@@ -137,9 +137,9 @@ namespace DortaRa.TickeysWin
 
         private void Open_Source(object? sender, TappedEventArgs? e)
         {
-            // UseShellExecute opens AppInfo.Footer through its shell association; .NET defaults it
-            // to false.
-            Process.Start(new ProcessStartInfo(AppInfo.Footer) { UseShellExecute = true });
+            // UseShellExecute opens AppInfo.SourceUrl through its shell association; .NET
+            // defaults it to false.
+            Process.Start(new ProcessStartInfo(AppInfo.SourceUrl) { UseShellExecute = true });
         }
     }
 }

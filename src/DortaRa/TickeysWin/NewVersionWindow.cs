@@ -32,10 +32,10 @@ namespace DortaRa.TickeysWin
             Closed += (sender, args) => Showing = false;
         }
 
-        private void ConfigGitButton_OnTapped(object sender, TappedEventArgs e)
+        private void DownloadButton_OnTapped(object sender, TappedEventArgs e)
         {
             // UseShellExecute hands the target to the OS, which opens it with its default handler.
-            Process.Start(new ProcessStartInfo(AppInfo.Label) { UseShellExecute = true});
+            Process.Start(new ProcessStartInfo(AppInfo.DownloadUrl) { UseShellExecute = true});
             Close();
         }
 
@@ -74,28 +74,28 @@ namespace DortaRa.TickeysWin
                 };
                 using (var http = new HttpClient(handler))
                 {
-                    string address = AppInfo.ComposeMessage(LangDict.Shared.Code.Value);
+                    string address = AppInfo.GetVersionUrl(LangDict.Shared.Code.Value);
 
                     logger.Info(StringTable.GetString185(), address);
 
                     await using (var jsonStream = await http.GetStreamAsync(address))
                     using (var jsonReader = new StreamReader(jsonStream))
-                    using (var j = new JsonTextReader(jsonReader))
+                    using (var json = new JsonTextReader(jsonReader))
                     {
                         var jserializer = JsonSerializer.Create(new JsonSerializerSettings
                         {
                             ContractResolver = new DefaultContractResolver()
                         });
 
-                        var version = jserializer.Deserialize<VersionModel>(j);
+                        var version = jserializer.Deserialize<VersionModel>(json);
 
                         logger.Info(StringTable.GetString186(), string.Join('.', currentVersion), version?.Version);
 
                         // Each dot-separated part must parse as an int. A null body or a part such
                         // as "2a" throws, and the catch below logs it.
-                        var clientVer = new SmallStack<int>(version.Version.Split(StringTable.GetString8()).Select(int.Parse));
+                        var latestVersion = new SmallStack<int>(version.Version.Split(StringTable.GetString8()).Select(int.Parse));
 
-                        if (clientVer.Gt(currentVersion))
+                        if (latestVersion.Gt(currentVersion))
                         {
                             // This compares the exact string from the service, so a skipped
                             // release is offered again once its version text changes.
@@ -109,7 +109,7 @@ namespace DortaRa.TickeysWin
                                 // Showing stays true from Loaded until Closed, so a check that
                                 // finishes while a window is open adds no second one.
                                 if(!Showing)
-                                    new NewVersionWindow() { DataContext = new TextTriple(currentVersion.ToString(), clientVer.ToString(), version.WhatsNew) }.Show();
+                                    new NewVersionWindow() { DataContext = new TextTriple(currentVersion.ToString(), latestVersion.ToString(), version.WhatsNew) }.Show();
                             }
                         }
                         else
