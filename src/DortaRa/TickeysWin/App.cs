@@ -74,8 +74,8 @@ public class App : Application
     prefsSerializer = JsonSerializer.Create(SerializerSettings);
   }
 
-  WindowIcon trayIcon1 = Design.IsDesignMode ? null : new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri(string.Concat(StringTable.GetString70(), Assembly.GetEntryAssembly().GetName().Name, StringTable.GetString71()))));
-  WindowIcon trayIcon0 = Design.IsDesignMode ? null : new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri(string.Concat(StringTable.GetString70(), Assembly.GetEntryAssembly().GetName().Name, StringTable.GetString72()))));
+  WindowIcon trayIconPlaying = Design.IsDesignMode ? null : new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri(string.Concat(StringTable.GetString70(), Assembly.GetEntryAssembly().GetName().Name, StringTable.GetString71()))));
+  WindowIcon trayIconMuted = Design.IsDesignMode ? null : new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri(string.Concat(StringTable.GetString70(), Assembly.GetEntryAssembly().GetName().Name, StringTable.GetString72()))));
 
   nint wnd;
   KeyboardHook keyListener;
@@ -85,11 +85,11 @@ public class App : Application
   MMDeviceEnumerator enumerator;
   MMNotificationClient notificationClient;
 
-  List<char> nameStack = new List<char>();
+  List<char> foregroundAppName = new List<char>();
 
   readonly BehaviorSubject<bool> shouldPlayAudio = new BehaviorSubject<bool>(true);
 
-  void onAccn(object _, EventArgs __)
+  void onSettingsClicked(object _, EventArgs __)
   {
     Show();
   }
@@ -112,7 +112,7 @@ public class App : Application
 
     window = new MainWindow()
     {
-      ViewModel = new(player, CollectionsMarshal.AsSpan(nameStack).ToString())
+      ViewModel = new(player, CollectionsMarshal.AsSpan(foregroundAppName).ToString())
     };
     window.Show();
     window.Closed += onWinClosed;
@@ -229,7 +229,7 @@ public class App : Application
 
     AvaloniaXamlLoader.Load(this);
 
-    ShouldPlayAudio.Subscribe(play => TrayIcon.GetIcons(this)[0].Icon = play ? trayIcon1 : trayIcon0);
+    ShouldPlayAudio.Subscribe(play => TrayIcon.GetIcons(this)[0].Icon = play ? trayIconPlaying : trayIconMuted);
 
     NewVersionWindow.CheckUpdateAsync(60000);
 
@@ -260,13 +260,13 @@ public class App : Application
 
       if(!e.Source.TryGetKey(out var key, out var shift)) return;
 
-      if(key.Item2) return;
+      if(key.isUp) return;
 
       var now = DateTime.UtcNow;
       if(now - lastKeyTime > TimeSpan.FromSeconds(1))
         lastSeq.Clear();
 
-      lastSeq.Enqueue(((int)key.Item1, shift));
+      lastSeq.Enqueue(((int)key.code, shift));
       if(lastSeq.EndsWith(keySeq))
         Show();
 
@@ -276,8 +276,8 @@ public class App : Application
 
       if(e.Source.IsSimulated() && !Prefs.Shared.HandleSimulatedKeys.Value) return;
 
-      var isSpecial = Array.IndexOf(specialKeys, (int)key.Item1) >= 0;
-      player.Play((int)key.Item1, isSpecial);
+      var isSpecial = Array.IndexOf(specialKeys, (int)key.code) >= 0;
+      player.Play((int)key.code, isSpecial);
     }, true);
 		var prefs = Prefs.Shared;
 		
@@ -346,8 +346,8 @@ public class App : Application
 			  
         var name = Path.GetFileNameWithoutExtension(fg.Value.path.AsSpan());
 
-        nameStack.Clear();
-        nameStack.AddRange(name);
+        foregroundAppName.Clear();
+        foregroundAppName.AddRange(name);
 
         foreach(var n in prefs.Enabled.Value ? prefs.BlackList : prefs.WhiteList)
           if(n.AsSpan().SequenceEqual(name))
@@ -402,26 +402,24 @@ namespace App2
 
 	class ForegroundWatcher
 	{
-		readonly List<string> buf;
-		readonly Dictionary<string, string> cache;
+		readonly List<string> exeFileNameCache;
+		readonly Dictionary<string, string> productNameCache;
 		
 		public IObservable<nint> ForegroundHandles {get;}
 		public IObservable<int> ProcessIds {get;}
 		public IObservable<(string path, string title)?> ActiveWindowChanges {get;}
 		
-		public ForegroundWatcher(TimeSpan p)
+		public ForegroundWatcher(TimeSpan period)
 		{
-			buf = new(32);
-			cache = new(16);
+			exeFileNameCache = new(32);
+			productNameCache = new(16);
 			
-			ForegroundHandles = Observable.Timer(TimeSpan.Zero, p)
+			ForegroundHandles = Observable.Timer(TimeSpan.Zero, period)
 				.Select(_=> 
 				{
-					var caret = GetForegroundWindow();
+					var foreground = GetForegroundWindow();
 					
-					var newCaret = WindowHelper.FindChildWindow(caret);
-					
-					return newCaret is not {} ? caret : newCaret.GetValueOrDefault();
+					return WindowHelper.FindChildWindow(foreground) ?? foreground;
 				})
 				.Publish()
 				.RefCount();
@@ -436,7 +434,7 @@ namespace App2
 				{
 					if(pid < 0) return default((string path, string title)?);
 				
-					return WindowHelper.ResolveProcessIdentity(pid, buf, cache);
+					return WindowHelper.ResolveProcessIdentity(pid, exeFileNameCache, productNameCache);
 				})
 				.Publish()
 				.RefCount();
