@@ -18,7 +18,7 @@ namespace DortaRa.TickeysWin
     {
         private readonly string _foregroundApp;
         private readonly bool _hasForegroundApp;
-        private readonly EffectCatalog _app;
+        private readonly EffectCatalog _catalog;
 
         public string ForegroundApp
         {
@@ -30,7 +30,7 @@ namespace DortaRa.TickeysWin
             get { return _hasForegroundApp; }
         }
 
-        internal EffectCatalog GetCatalog() => _app;
+        internal EffectCatalog GetCatalog() => _catalog;
 
         private readonly IReadOnlyList<SchemeViewModel> _effects;
         private readonly ReactiveCommand<SchemeViewModel, Unit> _selectEffect;
@@ -125,11 +125,11 @@ namespace DortaRa.TickeysWin
 
         private readonly ViewModelActivator _activator = new ViewModelActivator();
 
-        internal MainMenuViewModel(EffectCatalog app, string curApp)
+        internal MainMenuViewModel(EffectCatalog catalog, string foregroundApp)
         {
-            _foregroundApp = curApp;
-            _hasForegroundApp = !string.IsNullOrEmpty(curApp?.Trim());
-            _app = app;
+            _foregroundApp = foregroundApp;
+            _hasForegroundApp = !string.IsNullOrEmpty(foregroundApp?.Trim());
+            _catalog = catalog;
 
             _selectEffect = ReactiveCommand.Create<SchemeViewModel>(OnSelectEffect);
             _effects = GetCatalog().Schemes.Select(CreateSchemeViewModel).ToArray();
@@ -170,9 +170,9 @@ namespace DortaRa.TickeysWin
             Process.Start(new ProcessStartInfo("SndVol.exe") { UseShellExecute = true });
         }
 
-        private void OnSelectEffect(SchemeViewModel e)
+        private void OnSelectEffect(SchemeViewModel scheme)
         {
-            Prefs.Shared.Scheme.Value = GetCatalog().Schemes[e.Index].name;
+            Prefs.Shared.Scheme.Value = GetCatalog().Schemes[scheme.Index].name;
             GetCatalog().CloseMainMenu(false);
         }
 

@@ -13,14 +13,14 @@ namespace DortaRa.TickeysWin
 {
 public class SchemeViewModel
 {
-  public SchemeViewModel(MainMenuViewModel p, int item)
+  public SchemeViewModel(MainMenuViewModel menu, int index)
   {
-    Index = item;
-    Select = p.SelectEffect;
+    Index = index;
+    Select = menu.SelectEffect;
 
-    DisplayName = LangDict.Shared.Get(p.GetCatalog().Schemes[item].display_name);
+    DisplayName = LangDict.Shared.Get(menu.GetCatalog().Schemes[index].display_name);
     
-    IsSelected = p.GetCatalog().CurrentIndex.Select(i => i == item);
+    IsSelected = menu.GetCatalog().CurrentIndex.Select(i => i == index);
   }
   
   public int Index {get;}
