@@ -461,8 +461,8 @@ namespace App2
 
         public static string GetAppUserModelId(IntPtr hproc)
         {
-            using var _1 = RentAppUserModelId(hproc);
-            return _1 == null ? null : new string(_1.Array, 0, _1.Length);
+            using var pooled = RentAppUserModelId(hproc);
+            return pooled == null ? null : new string(pooled.Array, 0, pooled.Length);
         }
 
         public static PooledArray<char>? RentAppUserModelId(IntPtr hproc)
@@ -525,19 +525,19 @@ namespace App2
         }
 
         // 获取路径(或AppUserModelId)与name相同的进程pid
-        public static void CollectProcessesByPath(ReadOnlySpan<char> name, List<IntPtr> o)
+        public static void CollectProcessesByPath(ReadOnlySpan<char> name, List<IntPtr> pids)
         {
             // A rooted name is compared with exe paths, and any other name is treated as an
             // AppUserModelId. Comparison is exact and case-sensitive. Processes that cannot be
             // opened give null and are skipped.
-            var expandConcrete = !Path.IsPathRooted(name);
+            var byAppUserModelId = !Path.IsPathRooted(name);
 
             using (var pidBuf = RentProcessIds())
             foreach(var pid in pidBuf)
             {
-                using (var path = expandConcrete ? RentProcessAppUserModelId((int)pid) : RentProcessFilePath((int)pid))
+                using (var path = byAppUserModelId ? RentProcessAppUserModelId((int)pid) : RentProcessFilePath((int)pid))
                     if (path != null && SpanEquals(path, name))
-                        o.Add((IntPtr)pid);
+                        pids.Add((IntPtr)pid);
             }
         }
 
@@ -560,15 +560,15 @@ namespace App2
         }
 
         // 可以看成对一些枚举窗口函数的包装，避免写重复的lambda表达式
-        public static void EnumerateMatchingWindows(string focusedName, List<IntPtr> o1, List<IntPtr> o2)
+        public static void EnumerateMatchingWindows(string focusedName, List<IntPtr> hwnds, List<IntPtr> pids)
         {
             // The three arguments reach the static callback through one GCHandle, so no closure is
             // allocated. The slot order must match VisitPackageWindow.
             using (var buf = ArrayPool<object>.Shared.UsingRent(3))
             {
                 buf[0] = focusedName;
-                buf[1] = o1;
-                buf[2] = o2;
+                buf[1] = hwnds;
+                buf[2] = pids;
 
                 var handle = GCHandle.Alloc(buf.Array);
                 PInvoke.User32.EnumWindows(enumWindowsCallback, (IntPtr)handle);
@@ -583,25 +583,25 @@ namespace App2
         public static bool IsElevated()
         {
             // Stays 0, giving false, when the token cannot be opened or queried.
-            int IS_ELEVATED = 0;
+            int elevation = 0;
 
-            using (var tokenHandle = Kernel32.GetCurrentProcess())
+            using (var processHandle = Kernel32.GetCurrentProcess())
             {
-                if (AdvApi32.OpenProcessToken(tokenHandle.DangerousGetHandle(), AdvApi32.KEY_READ, out var hToken))
+                if (AdvApi32.OpenProcessToken(processHandle.DangerousGetHandle(), AdvApi32.KEY_READ, out var hToken))
                 {
                     using (hToken)
                     {
-                        var size = Marshal.SizeOf(IS_ELEVATED);
+                        var size = Marshal.SizeOf(elevation);
                         var ptr = Marshal.AllocHGlobal(size);
 
                         if (AdvApi32.GetTokenInformation(hToken, AdvApi32.TOKEN_INFORMATION_CLASS.TokenElevation, ptr, size, out var retSize))
                         {
-                            IS_ELEVATED = Marshal.ReadInt32(ptr);
+                            elevation = Marshal.ReadInt32(ptr);
                         }
                         Marshal.FreeHGlobal(ptr);
                     }
                 }
-                return IS_ELEVATED != 0;
+                return elevation != 0;
             }
         }
 
@@ -663,19 +663,19 @@ namespace App2
                 if (SpanEquals(exact, exe))
                     return exe;
 
-            return cache.Added(new string(exact)); /// exact is pooled string
+            return cache.Added(new string(exact)); // exact is pooled string
         }
 
-        private delegate bool ChildCallback(IntPtr hwnd, IntPtr ret_p);
+        private delegate bool ChildCallback(IntPtr hwnd, IntPtr result);
         // gets 1st child whose class is a known host class
-        unsafe static bool TryCaptureHost(IntPtr child, IntPtr ret_p)
+        unsafe static bool TryCaptureHost(IntPtr child, IntPtr result)
         {
             // Returning true keeps enumerating. Returning false stops at the first host-class
-            // child, which is stored through ret_p.
+            // child, which is stored through result.
             if (MatchWindowClass(child, hostClasses) == null)
                 return true;
 
-            *(IntPtr*)ret_p = child;
+            *(IntPtr*)result = child;
             return false;
         }
 
@@ -686,19 +686,19 @@ namespace App2
         /// </summary>
         static bool VisitPackageWindow(IntPtr hwnd, IntPtr lp)
         {
-            var gwl = (object[])GCHandle.FromIntPtr(lp).Target;
-            var focusedName = (string)gwl[0];
-            var hwnds = (List<IntPtr>)gwl[1];
-            var pids = (List<IntPtr>)gwl[2];
+            var args = (object[])GCHandle.FromIntPtr(lp).Target;
+            var focusedName = (string)args[0];
+            var hwnds = (List<IntPtr>)args[1];
+            var pids = (List<IntPtr>)args[2];
 
-            var expandConcrete = !Path.IsPathRooted(focusedName);
+            var byAppUserModelId = !Path.IsPathRooted(focusedName);
 
-            if (expandConcrete)
+            if (byAppUserModelId)
                 hwnd = FindChildWindow(hwnd) ?? hwnd;
 
  
             var pid = GetWindowProcessId(hwnd);
-            using (var pFileName = expandConcrete ? RentProcessAppUserModelId(pid) : RentProcessFilePath(pid))
+            using (var pFileName = byAppUserModelId ? RentProcessAppUserModelId(pid) : RentProcessFilePath(pid))
                 if (pFileName is object && SpanEquals(pFileName, focusedName))
                 {
                     // Contains keeps both lists free of duplicates, since several windows can
