@@ -33,7 +33,7 @@ namespace App2
             /// <summary>
             /// Stays null when the manifest stream could not be opened.
             /// </summary>
-            private IPropertyStore propertyStore;
+            private IAppxManifestProperties manifestProperties;
 
             private List<PackageManifestEntry> manifestEntries = new List<PackageManifestEntry>();
 
@@ -188,7 +188,7 @@ namespace App2
                 if (relPath == null)
                     throw new ArgumentNullException(StringTable.GetString175());
 
-                return GetStoreString(propertyStore, relPath);
+                return GetStoreString(manifestProperties, relPath);
             }
 
             public bool HasPropertyValue(string ms_resPath)
@@ -196,7 +196,7 @@ namespace App2
                 if (ms_resPath == null)
                     throw new ArgumentNullException(StringTable.GetString175());
                 // Returns the found flag of the lookup.
-                return GetStoreBool(propertyStore, ms_resPath);
+                return GetStoreBool(manifestProperties, ms_resPath);
             }
 
             public string GetResourceString(string msRes)
@@ -219,7 +219,7 @@ namespace App2
                     yield break;
 
                 IntPtr packageInfo = IntPtr.Zero;
-                IManifestFactory factory = null;
+                IAppxFactory factory = null;
                 try
                 {
                     var bufSize = 0;
@@ -231,7 +231,7 @@ namespace App2
                     if (bufSize <= 0)
                         yield break;
 
-                    factory = (IManifestFactory)new ManifestFactory();
+                    factory = (IAppxFactory)new AppxFactory();
                     packageInfo = Marshal.AllocHGlobal(bufSize);
                     GetPackageInfo(hPackageInfoReference, flags, ref bufSize, packageInfo, out count);
 
@@ -241,18 +241,18 @@ namespace App2
                         var data = (PACKAGE_INFO)Marshal.PtrToStructure(
                             packageInfo + index * Marshal.SizeOf(typeof(PACKAGE_INFO)), typeof(PACKAGE_INFO));
 
-                        var si = new AppPackage(); // is just property bag
+                        var package = new AppPackage(); // is just property bag
 
                         // The strings are copied now because they point into packageInfo, which is
                         // freed in finally.
-                        si.FamilyName = Marshal.PtrToStringUni(data.packageFamilyName);
-                        si.FullName = Marshal.PtrToStringUni(data.packageFullName);
-                        si.Path = Marshal.PtrToStringUni(data.path);
-                        si.Publisher = Marshal.PtrToStringUni(data.packageId.publisher);
-                        si.PublisherId = Marshal.PtrToStringUni(data.packageId.publisherId);
-                        si.ResourceId = Marshal.PtrToStringUni(data.packageId.resourceId);
-                        si.Architecture = data.packageId.processorArchitecture;
-                        si.Version = new System.Version(
+                        package.FamilyName = Marshal.PtrToStringUni(data.packageFamilyName);
+                        package.FullName = Marshal.PtrToStringUni(data.packageFullName);
+                        package.Path = Marshal.PtrToStringUni(data.path);
+                        package.Publisher = Marshal.PtrToStringUni(data.packageId.publisher);
+                        package.PublisherId = Marshal.PtrToStringUni(data.packageId.publisherId);
+                        package.ResourceId = Marshal.PtrToStringUni(data.packageId.resourceId);
+                        package.Architecture = data.packageId.processorArchitecture;
+                        package.Version = new System.Version(
                             (int)data.packageId.VersionMajor,
                             (int)data.packageId.VersionMinor,
                             (int)data.packageId.VersionBuild,
@@ -261,54 +261,54 @@ namespace App2
                         // The HRESULT is ignored. A missing or unreadable manifest leaves stream
                         // null, and the package is still yielded with null manifest fields and no
                         // entries.
-                        SHCreateStreamOnFileEx(System.IO.Path.Combine(si.Path, StringTable.GetString234()), 0x00000040 /* STGM_READ | STGM_SHARE_DENY_NONE */, 0, false/*fail if not exists*/, IntPtr.Zero, out System.Runtime.InteropServices.ComTypes.IStream stream);
+                        SHCreateStreamOnFileEx(System.IO.Path.Combine(package.Path, StringTable.GetString234()), 0x00000040 /* STGM_READ | STGM_SHARE_DENY_NONE */, 0, false/*fail if not exists*/, IntPtr.Zero, out System.Runtime.InteropServices.ComTypes.IStream stream);
                         if (stream != null)
                         {
-                            var manifestReader = factory.LoadManifest(stream);
+                            var manifestReader = factory.CreateManifestReader(stream);
                             // The property store is kept for later lookups after the stream is
                             // released below.
-                            si.propertyStore = manifestReader.GetPropertyStore();
+                            package.manifestProperties = manifestReader.GetProperties();
 
-                            si.LogoPath = si.GetPropertyValue(StringTable.GetString235());
-                            si.Icon = si.GetPropertyValue(StringTable.GetString151());
-                            si.DisplayName = si.GetPropertyValue(StringTable.GetString236());
-                            si.Description = si.GetPropertyValue(StringTable.GetString237());
-                            si.IsFramework = si.HasPropertyValue(StringTable.GetString238());
-                            var reader = manifestReader.GetEnumerator2();
-                            while (reader.HasCurrent())
+                            package.LogoPath = package.GetPropertyValue(StringTable.GetString235());
+                            package.Icon = package.GetPropertyValue(StringTable.GetString151());
+                            package.DisplayName = package.GetPropertyValue(StringTable.GetString236());
+                            package.Description = package.GetPropertyValue(StringTable.GetString237());
+                            package.IsFramework = package.HasPropertyValue(StringTable.GetString238());
+                            var applications = manifestReader.GetApplications();
+                            while (applications.GetHasCurrent())
                             {
-                                var nget = reader.GetCurrent();
+                                var application = applications.GetCurrent();
                                 // Each entry keeps its values object so GetManifestValue can read
                                 // other names later.
-                                var cons = new PackageManifestEntry(nget);
+                                var entry = new PackageManifestEntry(application);
 
-                                cons.DisplayName = ReadValue(nget, StringTable.GetString235());
-                                cons.Description = ReadValue(nget, StringTable.GetString151());
-                                cons.Icon = ReadValue(nget, StringTable.GetString239());
-                                cons.Culture = ReadValue(nget, StringTable.GetString240());
-                                cons.Language = ReadValue(nget, StringTable.GetString241());
-                                cons.ExecutableName = ReadValue(nget, StringTable.GetString236());
-                                cons.Location = ReadValue(nget, StringTable.GetString242());
-                                cons.Capabilities = ReadValue(nget, StringTable.GetString243());
-                                cons.Dependencies = ReadValue(nget, StringTable.GetString244());
-                                cons.Tiles = ReadValue(nget, StringTable.GetString245());
-                                cons.Protocols = ReadValue(nget, StringTable.GetString246());
-                                cons.FileTypes = ReadValue(nget, StringTable.GetString247());
-                                cons.Extensions = ReadValue(nget, StringTable.GetString248());
-                                cons.Services = ReadValue(nget, StringTable.GetString249());
-                                cons.Fonts = ReadValue(nget, StringTable.GetString250());
-                                cons.Colors = ReadValue(nget, StringTable.GetString251());
-                                cons.Themes = ReadValue(nget, StringTable.GetString252());
-                                cons.Settings = ReadValue(nget, StringTable.GetString253());
+                                entry.DisplayName = ReadValue(application, StringTable.GetString235());
+                                entry.Description = ReadValue(application, StringTable.GetString151());
+                                entry.Icon = ReadValue(application, StringTable.GetString239());
+                                entry.Culture = ReadValue(application, StringTable.GetString240());
+                                entry.Language = ReadValue(application, StringTable.GetString241());
+                                entry.ExecutableName = ReadValue(application, StringTable.GetString236());
+                                entry.Location = ReadValue(application, StringTable.GetString242());
+                                entry.Capabilities = ReadValue(application, StringTable.GetString243());
+                                entry.Dependencies = ReadValue(application, StringTable.GetString244());
+                                entry.Tiles = ReadValue(application, StringTable.GetString245());
+                                entry.Protocols = ReadValue(application, StringTable.GetString246());
+                                entry.FileTypes = ReadValue(application, StringTable.GetString247());
+                                entry.Extensions = ReadValue(application, StringTable.GetString248());
+                                entry.Services = ReadValue(application, StringTable.GetString249());
+                                entry.Fonts = ReadValue(application, StringTable.GetString250());
+                                entry.Colors = ReadValue(application, StringTable.GetString251());
+                                entry.Themes = ReadValue(application, StringTable.GetString252());
+                                entry.Settings = ReadValue(application, StringTable.GetString253());
 
-                                si.manifestEntries.Add(cons);
-                                reader.Advance();
+                                package.manifestEntries.Add(entry);
+                                applications.MoveNext();
                             }
                             Marshal.ReleaseComObject(stream);
                         }
 
                         // The consumer runs here while packageInfo and the handle are still open.
-                        yield return si;
+                        yield return package;
                     }
                 }
                 finally
@@ -354,7 +354,7 @@ namespace App2
                 return buf.ToString();
             }
 
-            private static string GetStoreString(IPropertyStore store, string name)
+            private static string GetStoreString(IAppxManifestProperties store, string name)
             {
                 if (store == null)
                     return null;
@@ -365,7 +365,7 @@ namespace App2
                 return value;
             }
 
-            private static bool GetStoreBool(IPropertyStore store, string name)
+            private static bool GetStoreBool(IAppxManifestProperties store, string name)
             {
                 if (store == null)
                     return false;
@@ -376,10 +376,10 @@ namespace App2
                 return value;
             }
 
-            internal static string ReadValue(IManifestValues values, string name)
+            internal static string ReadValue(IAppxManifestApplication values, string name)
             {
                 string value;
-                values.GetValue(name, out value);
+                values.GetStringValue(name, out value);
                 return value;
             }
 
@@ -400,60 +400,60 @@ namespace App2
             [ComImport]
             [Guid("4E1BD148-55A0-4480-A3D1-15544710637C")]
             [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-            private interface IPackageReader
+            private interface IAppxManifestReader
             {
                 void ReservedSlot1();
-                IPropertyStore GetPropertyStore();
+                IAppxManifestProperties GetProperties();
                 void ReservedSlot2();
                 void ReservedSlot2b();
                 void ReservedSlot2c();
                 void ReservedSlot2d();
                 void ReservedSlot2e();
-                IPropertyEnumerator GetEnumerator2();
+                IAppxManifestApplicationsEnumerator GetApplications();
             }
 
             [ComImport]
             [Guid("5DA89BF4-3773-46BE-B650-7E744863B7E8")]
             [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-            internal interface IManifestValues
+            internal interface IAppxManifestApplication
             {
                 /// <summary>
                 /// PreserveSig returns the HRESULT as an int instead of throwing.
                 /// </summary>
                 [PreserveSig]
-                int GetValue([MarshalAs(UnmanagedType.LPWStr)] string resourceUri, [MarshalAs(UnmanagedType.LPWStr)] out string resourceValue);
+                int GetStringValue([MarshalAs(UnmanagedType.LPWStr)] string resourceUri, [MarshalAs(UnmanagedType.LPWStr)] out string resourceValue);
             }
 
             /// <summary>
-            /// The two reserved slots keep LoadManifest at its vtable position.
+            /// The two reserved slots keep CreateManifestReader at its vtable position.
             /// </summary>
             [ComImport]
             [Guid("BEB94909-E451-438B-B5A7-D79E767B75D8")]
             [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-            private interface IManifestFactory
+            private interface IAppxFactory
             {
                 void ReservedSlot3();
                 void ReservedSlot3b();
-                IPackageReader LoadManifest(System.Runtime.InteropServices.ComTypes.IStream s);
+                IAppxManifestReader CreateManifestReader(System.Runtime.InteropServices.ComTypes.IStream s);
             }
 
             [ComImport]
             [Guid("9EB8A55A-F04B-4D0D-808D-686185D4847A")]
             [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-            private interface IPropertyEnumerator
+            private interface IAppxManifestApplicationsEnumerator
             {
                 /// <summary>
                 /// Without PreserveSig, a failing HRESULT from these methods throws a COMException.
                 /// </summary>
-                IManifestValues GetCurrent();
-                bool HasCurrent();
-                bool Advance();
+                IAppxManifestApplication GetCurrent();
+                bool GetHasCurrent();
+                bool MoveNext();
             }
 
             [ComImport]
             [Guid("03FAF64D-F26F-4B2C-AAF7-8FE7789B8BCA")]
             [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-            private interface IPropertyStore
+            private interface IAppxManifestProperties
             {
                 [PreserveSig]
                 int GetBoolValue(
@@ -473,11 +473,11 @@ namespace App2
         /// </summary>
         public sealed class PackageManifestEntry
         {
-            private AppPackage.IManifestValues values;
+            private AppPackage.IAppxManifestApplication values;
 
-            internal PackageManifestEntry(AppPackage.IManifestValues res)
+            internal PackageManifestEntry(AppPackage.IAppxManifestApplication application)
             {
-                values = res;
+                values = application;
             }
 
             public string GetManifestValue(string name)

@@ -11,7 +11,7 @@ namespace App2
             /// </summary>
             [ComImport]
             [Guid("5842A140-FF9F-4166-8F5C-62F5B7B0C781")]
-            private class ManifestFactory
+            private class AppxFactory
             {
             }
         }
