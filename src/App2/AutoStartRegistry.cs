@@ -55,9 +55,9 @@ static class AutoStartRegistry
         return Task.Run(() => {
             try
             {
-                var l = ShellLink.New();
-                l.SetPath(target);
-                ShellLink.Save(l, path, false);
+                var link = ShellLink.New();
+                link.SetPath(target);
+                ShellLink.Save(link, path, false);
             }
             catch (Exception e)
             {

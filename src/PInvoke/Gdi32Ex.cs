@@ -10,7 +10,7 @@ namespace PInvoke
         /// means no bitmap was created.
         /// </summary>
         [DllImport("Gdi32", SetLastError = false, PreserveSig = true)]
-        public static extern IntPtr CreateDIBSection(IntPtr unnamedParam1, [In]ref BITMAPINFO unnamedParam2, uint unnamedParam3, out IntPtr unnamedParam4, IntPtr unnamedParam5, uint unnamedParam6);
+        public static extern IntPtr CreateDIBSection(IntPtr hdc, [In]ref BITMAPINFO pbmi, uint usage, out IntPtr ppvBits, IntPtr hSection, uint offset);
 
         [DllImport("Gdi32", CharSet = CharSet.Unicode, SetLastError = false, PreserveSig = true)]
         public static extern IntPtr SelectObject(IntPtr hdc, IntPtr h);
