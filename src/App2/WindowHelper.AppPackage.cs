@@ -253,10 +253,10 @@ namespace App2
                         package.ResourceId = Marshal.PtrToStringUni(data.packageId.resourceId);
                         package.Architecture = data.packageId.processorArchitecture;
                         package.Version = new System.Version(
-                            (int)data.packageId.VersionMajor,
-                            (int)data.packageId.VersionMinor,
-                            (int)data.packageId.VersionBuild,
-                            (int)data.packageId.VersionRevision);
+                            data.packageId.VersionMajor,
+                            data.packageId.VersionMinor,
+                            data.packageId.VersionBuild,
+                            data.packageId.VersionRevision);
 
                         // The HRESULT is ignored. A missing or unreadable manifest leaves stream
                         // null, and the package is still yielded with null manifest fields and no

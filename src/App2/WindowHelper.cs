@@ -23,7 +23,7 @@ namespace App2
             // using block ends, after the path has been copied into a new string.
             if (pid < 0) return null;
             using (var proc = (NativeHandle)Kernel32Ex.OpenProcess(0x1000, false, pid))
-                return GetModuleFilePath((nint)proc);
+                return GetModuleFilePath(proc);
         }
 
         // 获取进程的exe路径
@@ -66,7 +66,7 @@ namespace App2
         {
             if (pid < 0) return null;
             using (var proc = (NativeHandle)Kernel32Ex.OpenProcess(0x1000, false, pid))
-                return RentModuleFilePath((nint)proc);
+                return RentModuleFilePath(proc);
         }
 
         /// <summary>
@@ -450,13 +450,13 @@ namespace App2
         public static string GetProcessAppUserModelId(int pid)
         {
             using (var proc = (NativeHandle)Kernel32Ex.OpenProcess(0x1000, false, pid))
-                return GetAppUserModelId((nint)proc);
+                return GetAppUserModelId(proc);
         }
 
         public static PooledArray<char>? RentProcessAppUserModelId(int pid)
         {
             using (var proc = (NativeHandle)Kernel32Ex.OpenProcess(0x1000, false, pid))
-                return RentAppUserModelId((nint)proc);
+                return RentAppUserModelId(proc);
         }
 
         public static string GetAppUserModelId(IntPtr hproc)
