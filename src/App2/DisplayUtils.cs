@@ -104,17 +104,17 @@ namespace App2
             // early.
             info = default;
             return User32.GetMonitorInfo(h_monitor, out User32.MONITORINFOEX i_info) &&
-                FindActiveDisplayDevice(new string(i_info.DeviceName), out DISPLAY_DEVICE i_adapter) &&
-                FindMonitorByDevice(i_adapter, out info);
+                FindActiveDisplayDevice(new string(i_info.DeviceName), out DISPLAY_DEVICE i_display) &&
+                FindMonitorByDevice(i_display, out info);
         }
 
         /// <returns>Success</returns>
-        public static unsafe bool FindMonitorByDevice(DISPLAY_DEVICE adapter, out(bool bPrimary, string sFriendlyName,
+        public static unsafe bool FindMonitorByDevice(DISPLAY_DEVICE display, out(bool bPrimary, string sFriendlyName,
             DeviceKind eConnection) info)
         {
             // Takes the second piece after splitting the device ID. If the separator is missing,
             // the indexer throws.
-            var instance = new string(adapter.DeviceID).Split(StringTable.GetString13(), StringSplitOptions.None)[1];
+            var instance = new string(display.DeviceID).Split(StringTable.GetString13(), StringSplitOptions.None)[1];
             using (var i_class = new System.Management.ManagementClass(StringTable.GetString27())
             {
                 Scope = new System.Management.ManagementScope(StringTable.GetString28())
